@@ -1,0 +1,21 @@
+// Stand-in for NetOffice and MS Access (neither can be had here): the base of the wrappers. A
+// wrapper made from another one's UnderlyingObject shares its state, as NetOffice's wrappers share
+// the COM object.
+using System;
+
+namespace NetOffice
+{
+    public class COMObject : IDisposable
+    {
+        public COMObject(COMObject parentObject, object comProxy)
+        {
+            ParentObject = parentObject;
+            UnderlyingObject = comProxy;
+        }
+
+        public COMObject ParentObject { get; private set; }
+        public object UnderlyingObject { get; private set; }
+
+        public void Dispose() { }
+    }
+}
