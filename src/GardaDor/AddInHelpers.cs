@@ -174,7 +174,7 @@ namespace GardaDor
                     case "frmLanguageFile":
                         // context.CString() is used directly here, so this case depends on a
                         // context being passed.
-                        frmLanguageFile frmLang = new GardaDor.Forms.frmLanguageFile(settings, context.CString());
+                        frmLanguageFile frmLang = new frmLanguageFile(settings, context.CString());
                         frmLang.Icon = frmIcon;
                         frmLang.Show();
                         break;
@@ -365,9 +365,9 @@ namespace GardaDor
                 if (!string.IsNullOrEmpty(frmX.CodeControl.Text))
                 {
                     string code = frmX.CodeControl.Text;
-                    // Leaves without changes when the form holds no task selection; the Text check
-                    // above already returned for empty text.
-                    if (string.IsNullOrEmpty(code) || frmX.CurrentTask.CurrentSelection == null)
+                    // Leaves without changes when the form holds no task or no task selection; the
+                    // Text check above already returned for empty text.
+                    if (string.IsNullOrEmpty(code) || frmX.CurrentTask == null || frmX.CurrentTask.CurrentSelection == null)
                         return;
                     // Lines are only replaced when the active code pane still shows the module the
                     // selection came from; otherwise nothing is written, but the window is still
@@ -376,13 +376,12 @@ namespace GardaDor
                         settings.AccessApplication.VBE.ActiveCodePane.CodeModule.Name == frmX.CurrentTask.CurrentSelection.Modulename)
                     {
                         int StartLine = frmX.CurrentTask.CurrentSelection.StartLine;
-                        // The count is EndLine - StartLine + 2, so one line more than the
-                        // inclusive range; the two InsertLines calls below write a blank line plus
-                        // the new code back in its place. Changing either side shifts or loses a
-                        // line in the module.
-                        int countLines = frmX.CurrentTask.CurrentSelection.EndLine - frmX.CurrentTask.CurrentSelection.StartLine + 2;
+                        // StartLine and EndLine are 0-based line indices, so the selection covers
+                        // the VBE's lines StartLine + 1 to EndLine + 1; the two InsertLines calls
+                        // below write a blank line plus the new code back in its place.
+                        int countLines = frmX.CurrentTask.CurrentSelection.EndLine - frmX.CurrentTask.CurrentSelection.StartLine + 1;
                         settings.LogEvent("Replacing Code Lines " + StartLine + "(" + countLines + ")");
-                        settings.AccessApplication.VBE.ActiveCodePane.CodeModule.DeleteLines(StartLine, countLines);
+                        settings.AccessApplication.VBE.ActiveCodePane.CodeModule.DeleteLines(StartLine + 1, countLines);
                         var Lines = code.SplitInLines();
                         settings.LogEvent("Inserting new Code Lines " + StartLine + "(" + Lines.Length + ")");
                         // Inserts first a blank line after StartLine, then the code one line

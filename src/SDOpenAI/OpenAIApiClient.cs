@@ -140,6 +140,14 @@ namespace SDOpenAI
         }
 
         /// <summary>
+        /// Ends a stream that sends nothing: OpenAIStreaming_Finished with empty answers
+        /// </summary>
+        public void FinishStream(string sStreamId)
+        {
+            OpenAIStreaming_Finished?.Invoke(this, new OpenAIStreamingEventArgs(sStreamId, new OpenAIStreamProcessor(Math.Max(1, NumberOfAnswers))));
+        }
+
+        /// <summary>
         /// Instruct models go to completions with the conversation as one prompt, the others to chat/completions
         /// </summary>
         private HttpResponseMessage Send(bool bStream)
