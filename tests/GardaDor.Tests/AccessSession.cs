@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using NetOffice.OfficeApi;
@@ -81,7 +82,7 @@ namespace GardaDor.Tests
 
         /// <summary>
         /// Runs the action while a timer answers each dialog that opens (MessageBox, input box) with
-        /// answer; returns the texts the dialogs showed
+        /// answer (by default: closes it); returns the messages the dialogs showed
         /// </summary>
         public static List<string> Answer(Action action, Action<Form> answer = null)
         {
@@ -90,10 +91,11 @@ namespace GardaDor.Tests
             Timer timer = new Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
-                foreach (Form frmX in System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f.Modal && !hsKnown.Contains(f)).ToList())
+                foreach (Form frmX in System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Name != "frmWaitForm" && !hsKnown.Contains(f)).ToList())
                 {
                     hsKnown.Add(frmX);
-                    lstTexts.Add(string.Join(" ", Descendants(frmX).Select(c => c.Text)));
+                    // Mono draws a MessageBox's text itself and keeps it in a field
+                    lstTexts.Add((string)frmX.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(frmX) ?? frmX.Text);
                     (answer ?? (f => f.Close()))(frmX);
                 }
             };
@@ -112,6 +114,25 @@ namespace GardaDor.Tests
         public static IEnumerable<Control> Descendants(Control ctlX)
         {
             return ctlX.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+        }
+
+        public static T Get<T>(Control ctlRoot, string sName) where T : Control
+        {
+            return Descendants(ctlRoot).OfType<T>().First(c => c.Name == sName);
+        }
+
+        public static void Press(Control ctlRoot, string sName)
+        {
+            Get<Button>(ctlRoot, sName).PerformClick();
+        }
+
+        /// <summary>The add-in's log file, read while the add-in writes to it</summary>
+        public static string ReadLog()
+        {
+            using (StreamReader reader = new StreamReader(new FileStream(Path.Combine(AddInFolder, "GardaDor_Log_" + Environment.UserName + ".txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd();
+            }
         }
 
         public void Dispose()

@@ -49,9 +49,9 @@ namespace GardaDor.Tests
                 session.Select("modOrders", 9, 5, 9, 36);
                 session.Click("VBE_BarButton_SDOpenAI_Chat");
                 frmOpenAI frmChat = AccessSession.OpenForm<frmOpenAI>();
-                Control txtPrompt = AccessSession.Descendants(frmChat).First(c => c.Name == "txtPrompt");
+                Control txtPrompt = AccessSession.Get<Control>(frmChat, "txtPrompt");
                 Assert.Equal("dblNet = dblPrice * lngQuantity", txtPrompt.Text);
-                ((Button)AccessSession.Descendants(frmChat).First(c => c.Name == "btnSend")).PerformClick();
+                AccessSession.Press(frmChat, "btnSend");
                 Assert.True(AccessSession.WaitFor(() => frmChat.Client.Conversation.Count == 3));
                 Assert.Contains("dblNet = dblPrice * lngQuantity\n' 1", frmChat.Client.Conversation[2].Value);
             }
@@ -81,16 +81,16 @@ namespace GardaDor.Tests
                 session.Settings.UseCodeAlternatives = true;
                 session.Click("VBE_BarButton_Complete_Code");
                 frmCodeCompletion frmCode = WaitForCode("' 1");
-                Button btnSwitch = (Button)AccessSession.Descendants(frmCode).First(c => c.Name == "btnSwitch");
+                Button btnSwitch = AccessSession.Get<Button>(frmCode, "btnSwitch");
                 Assert.True(AccessSession.WaitFor(() => btnSwitch.Visible));
                 btnSwitch.PerformClick();
                 WaitForCode("' 2");
 
-                ((Button)AccessSession.Descendants(frmCode).First(c => c.Name == "btnCopy")).PerformClick();
+                AccessSession.Press(frmCode, "btnCopy");
                 Assert.Equal(frmCode.CodeControl.Text, Clipboard.GetText());
 
                 frmCode.CodeControl.Text = "Public Function OrderTotal() As Double\r\n    OrderTotal = 1\r\nEnd Function";
-                ((Button)AccessSession.Descendants(frmCode).First(c => c.Name == "btnReplace")).PerformClick();
+                AccessSession.Press(frmCode, "btnReplace");
                 string[] lines = session.ModuleCode("modOrders").Split(new[] { "\r\n" }, System.StringSplitOptions.None);
                 Assert.Equal(new[] { "' Gross total of an order line", "", "Public Function OrderTotal() As Double", "    OrderTotal = 1", "End Function", "" }, lines.Skip(5).Take(6));
                 Assert.Contains("Public Sub ShowTotal()", lines);
@@ -106,8 +106,8 @@ namespace GardaDor.Tests
                 session.Select("modOrders", 9, 5, 10, 55);
                 AccessSession.Answer(() => session.Click("VBE_BarButton_Custom_Prompt"), frmInput =>
                 {
-                    AccessSession.Descendants(frmInput).First(c => c.Name == "txtInput").Text = "Vereinfache";
-                    ((Button)AccessSession.Descendants(frmInput).First(c => c.Name == "btnOK")).PerformClick();
+                    AccessSession.Get<Control>(frmInput, "txtInput").Text = "Vereinfache";
+                    AccessSession.Press(frmInput, "btnOK");
                 });
                 frmCodeCompletion frmCode = WaitForCode("' 1");
                 Assert.StartsWith("Vereinfache: dblNet = dblPrice", frmCode.CodeControl.Text);
@@ -144,18 +144,21 @@ namespace GardaDor.Tests
                 frmCodeCompletion frmCode = AccessSession.OpenForm<frmCodeCompletion>();
                 Assert.False(AccessSession.Descendants(frmCode).OfType<ProgressBar>().Single().Visible);
 
+                int iInvalidated = 0;
+                new NetOffice.OfficeApi.Tools.RibbonHost(session.AddIn).Invalidated += (s, e) => iInvalidated++;
                 session.Click("VBE_BarButton_SDOpenAI_Settings");
                 frmSettings frmSetting = AccessSession.OpenForm<frmSettings>();
-                AccessSession.Descendants(frmSetting).First(c => c.Name == "txtOpenAIApiKey").Text = "sk-neu";
-                AccessSession.Descendants(frmSetting).First(c => c.Name == "txtShortcut_CompleteCode").Text = "Control+Shift+K";
-                ((CheckBox)AccessSession.Descendants(frmSetting).First(c => c.Name == "chkUseCodeAlternatives")).Checked = true;
-                ((Button)AccessSession.Descendants(frmSetting).First(c => c.Name == "btnOK")).PerformClick();
+                AccessSession.Get<Control>(frmSetting, "txtOpenAIApiKey").Text = "sk-neu";
+                AccessSession.Get<Control>(frmSetting, "txtShortcut_CompleteCode").Text = "Control+Shift+K";
+                AccessSession.Get<CheckBox>(frmSetting, "chkUseCodeAlternatives").Checked = true;
+                AccessSession.Press(frmSetting, "btnOK");
 
                 ZallaFen.IniFileHandler ini = new ZallaFen.IniFileHandler();
                 ini.Read(System.IO.Path.Combine(AccessSession.AddInFolder, "GardaDor_" + System.Environment.UserName + ".ini"));
                 Assert.Equal("sk-neu", ini.GetValue("OpenAIApiKey", ""));
                 Assert.Equal("True", ini.GetValue("UseCodeAlternatives", ""));
                 Assert.Equal("VBE_BarButton_Complete_Code", session.Settings.HotKeyList.Single().ButtonTag);
+                Assert.Equal(1, iInvalidated);
             }
         }
 

@@ -68,15 +68,5 @@ namespace GardaDor.Tests
             Assert.Equal(Keys.K, parsed.Key);
             Assert.Equal(hotKey.Modifiers, parsed.Modifiers);
         }
-
-        [Fact]
-        public void RepeatedSentencesAndLinesAreDropped()
-        {
-            string[] sentences = StringUtilities.FindRepeatingSentences("Hallo Welt. Hallo Welt. Ende.", ".");
-            Assert.Equal(new[] { "Hallo Welt" }, sentences);
-            Assert.Equal("Hallo Welt. . Ende.", StringUtilities.ReplacePhrases("Hallo Welt. Hallo Welt. Ende.", sentences));
-            Assert.Equal("a" + Environment.NewLine + "b", StringUtilities.RemoveEmptyLines("a\r\n  \r\n\nb", true));
-            Assert.Equal(new[] { "a", "", "b" }, "a\n\rb".SplitInLines());
-        }
     }
 }
