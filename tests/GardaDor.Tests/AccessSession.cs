@@ -144,6 +144,7 @@ namespace GardaDor.Tests
             {
                 frmX.Close();
             }
+            Registry.CurrentUser.DeleteSubKeyTree(RegistryPath, false);
         }
     }
 }
