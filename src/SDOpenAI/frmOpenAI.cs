@@ -87,11 +87,15 @@ namespace SDOpenAI
                 {
                     Client.GetCompletionResult(sPrompt);
                 }
-                BeginInvoke((MethodInvoker)(() =>
+                // The window may have been closed while the answer was on its way
+                if (!IsDisposed)
                 {
-                    ShowConversation();
-                    btnSend.Enabled = true;
-                }));
+                    BeginInvoke((MethodInvoker)(() =>
+                    {
+                        ShowConversation();
+                        btnSend.Enabled = true;
+                    }));
+                }
             }) { IsBackground = true }.Start();
         }
 
