@@ -98,8 +98,6 @@ namespace NetOffice.AccessApi
             _lstModules = project == null ? new List<AccessObject>() : project.VBComponents.Select(c => new AccessObject(this, c.Name)).ToList();
         }
 
-        public int Count { get { return _lstModules.Count; } }
-
         public IEnumerator<AccessObject> GetEnumerator() { return _lstModules.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }

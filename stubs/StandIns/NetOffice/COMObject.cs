@@ -9,11 +9,9 @@ namespace NetOffice
     {
         public COMObject(COMObject parentObject, object comProxy)
         {
-            ParentObject = parentObject;
             UnderlyingObject = comProxy;
         }
 
-        public COMObject ParentObject { get; private set; }
         public object UnderlyingObject { get; private set; }
 
         public void Dispose() { }

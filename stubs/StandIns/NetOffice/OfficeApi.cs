@@ -14,8 +14,6 @@ namespace NetOffice.OfficeApi
 
         public CommandBars(COMObject parentObject) : base(parentObject, null) { }
 
-        public int Count { get { return _lstBars.Count; } }
-
         public CommandBar this[string name]
         {
             get { return _lstBars.FirstOrDefault(b => b.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException("Invalid procedure call or argument: " + name); }
@@ -76,7 +74,6 @@ namespace NetOffice.OfficeApi
         public string Caption { get; set; } = "";
         public string Tag { get; set; } = "";
         public string TooltipText { get; set; } = "";
-        public bool BeginGroup { get; set; }
     }
 
     public delegate void CommandBarButton_ClickEventHandler(CommandBarButton Ctrl, ref bool CancelDefault);

@@ -56,8 +56,6 @@ namespace NetOffice.VBIDEApi
 
         public VBComponents(COMObject parentObject) : base(parentObject, null) { }
 
-        public int Count { get { return _lstComponents.Count; } }
-
         public VBComponent this[string name]
         {
             get { return _lstComponents.FirstOrDefault(c => c.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException("Subscript out of range: " + name); }
@@ -122,13 +120,7 @@ namespace NetOffice.VBIDEApi
         {
             get
             {
-                int iFirstBody = Procedures().Select(p => p.BodyLine).DefaultIfEmpty(_lstLines.Count + 1).First();
-                int iCount = iFirstBody - 1;
-                while (iCount > 0 && (_lstLines[iCount - 1].Trim().Length == 0 || _lstLines[iCount - 1].TrimStart().StartsWith("'")))
-                {
-                    iCount--;
-                }
-                return iCount;
+                return StartAfterDeclarations(Procedures().Select(p => p.BodyLine).DefaultIfEmpty(_lstLines.Count + 1).First()) - 1;
             }
         }
 
@@ -278,11 +270,9 @@ namespace NetOffice.VBIDEApi
         {
             new[] { "{420B2830-E718-11CF-893D-00A0C9054228}", "Scripting", @"C:\Windows\System32\scrrun.dll" }
         };
-        private readonly List<Reference> _lstReferences = new List<Reference> { new Reference(null, "VBA", "") , new Reference(null, "Access", "") };
+        private readonly List<Reference> _lstReferences = new List<Reference> { new Reference(null, "VBA"), new Reference(null, "Access") };
 
         public References(COMObject parentObject) : base(parentObject, null) { }
-
-        public int Count { get { return _lstReferences.Count; } }
 
         public Reference AddFromGuid(string guid, int major, int minor)
         {
@@ -301,7 +291,7 @@ namespace NetOffice.VBIDEApi
             {
                 throw new InvalidOperationException("Name conflicts with existing module, project, or object library");
             }
-            Reference reference = new Reference(this, typeLibrary[1], typeLibrary[2]);
+            Reference reference = new Reference(this, typeLibrary[1]);
             _lstReferences.Add(reference);
             return reference;
         }
@@ -312,14 +302,12 @@ namespace NetOffice.VBIDEApi
 
     public class Reference : COMObject
     {
-        public Reference(COMObject parentObject, string name, string fullPath) : base(parentObject, null)
+        public Reference(COMObject parentObject, string name) : base(parentObject, null)
         {
             Name = name;
-            FullPath = fullPath;
         }
 
         public string Name { get; private set; }
-        public string FullPath { get; private set; }
     }
 }
 
