@@ -86,6 +86,12 @@ namespace ZallaFen
             {
                 return null;
             }
+            // A selection that ends at column 1 of a later line ends at the end of the line before it
+            if (iEndColumn == 1 && iEndLine > iStartLine)
+            {
+                iEndLine--;
+                iEndColumn = codePane.CodeModule.Lines(iEndLine, 1).Length + 1;
+            }
             string[] lines = codePane.CodeModule.Lines(iStartLine, iEndLine - iStartLine + 1).SplitInLines();
             lines[lines.Length - 1] = lines[lines.Length - 1].Substring(0, Math.Min(iEndColumn - 1, lines[lines.Length - 1].Length));
             lines[0] = lines[0].Substring(Math.Min(iStartColumn - 1, lines[0].Length));

@@ -39,6 +39,17 @@ namespace ScintillaNET
             _dicKeywords[set] = keywords;
         }
 
+        /// <summary>Ctrl+A selects all, as in Scintilla (Mono's SelectAll leaves the selection empty here)</summary>
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            if (keyData == (Keys.Control | Keys.A))
+            {
+                Select(0, TextLength);
+                return true;
+            }
+            return base.ProcessCmdKey(ref msg, keyData);
+        }
+
         /// <summary>Inserts the text at the caret</summary>
         public void AddText(string text)
         {

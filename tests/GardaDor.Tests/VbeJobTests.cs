@@ -116,6 +116,19 @@ namespace GardaDor.Tests
                 AddInHelpers.ReplaceCode(frmCode, session.Settings);
                 string[] lines = session.ModuleCode("modOrders").Split(new[] { "\r\n" }, System.StringSplitOptions.None);
                 Assert.Equal(new[] { "    Dim dblNet As Double", "", "    OrderTotal = 0", "", "End Function" }, lines.Skip(7).Take(5));
+
+                // a selection that ends at column 1 of line 10 holds lines 8 and 9 only
+                session.Select("modOrders", 8, 1, 10, 1);
+                AccessSession.Answer(() => session.Click("VBE_BarButton_Custom_Prompt"), frmInput =>
+                {
+                    AccessSession.Get<Control>(frmInput, "txtInput").Text = "Fasse zusammen";
+                    AccessSession.Press(frmInput, "btnOK");
+                });
+                frmCode = WaitForCode("' 1");
+                frmCode.CodeControl.Text = "    Dim dblNet As Currency";
+                AddInHelpers.ReplaceCode(frmCode, session.Settings);
+                lines = session.ModuleCode("modOrders").Split(new[] { "\r\n" }, System.StringSplitOptions.None);
+                Assert.Equal(new[] { "", "    Dim dblNet As Currency", "", "    OrderTotal = 0", "", "End Function" }, lines.Skip(7).Take(6));
             }
         }
 

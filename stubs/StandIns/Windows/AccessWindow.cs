@@ -23,7 +23,8 @@ namespace AccessStandIn
             Text = "Microsoft Access (stand-in) - " + access.CurrentDb()?.Name;
             Size = new Size(700, 400);
             GroupBox grpForm = new GroupBox { Text = "Formular1", Dock = DockStyle.Fill };
-            TextBox txtRemark = new TextBox { Name = "txtBemerkung", Multiline = true, Location = new Point(15, 25), Size = new Size(400, 120), Text = "Das ist ein Tesst mit ein paar Feelern." };
+            // No word wrap: Mono counts soft line breaks in SelectionLength, Access counts only the text
+            TextBox txtRemark = new TextBox { Name = "txtBemerkung", Multiline = true, WordWrap = false, Location = new Point(15, 25), Size = new Size(400, 120), Text = "Das ist ein Tesst mit ein paar Feelern." };
             CheckBox chkDone = new CheckBox { Name = "chkErledigt", Text = "Erledigt", Location = new Point(15, 155) };
             foreach (Control ctlX in new Control[] { txtRemark, chkDone })
             {

@@ -100,7 +100,8 @@ namespace AccessStandIn
         /// <summary>Sets the code pane's selection to the editor's, then clicks the button</summary>
         private void Execute(CommandBarButton button)
         {
-            int[] start = LineAndColumn(txtCode.SelectionStart), end = LineAndColumn(txtCode.SelectionStart + txtCode.SelectionLength);
+            // SelectedText: Mono's SelectionLength counts each line break in the selection twice over
+            int[] start = LineAndColumn(txtCode.SelectionStart), end = LineAndColumn(txtCode.SelectionStart + txtCode.SelectedText.Length);
             _vbe.ActiveCodePane?.SetSelection(start[0], start[1], end[0], end[1]);
             button.Execute();
         }
