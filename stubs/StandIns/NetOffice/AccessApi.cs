@@ -151,7 +151,8 @@ namespace NetOffice.AccessApi
 
         public string Text { get { return Box.Text; } set { Box.Text = value; } }
         public short SelStart { get { return (short)Box.SelectionStart; } set { Box.SelectionStart = value; } }
-        public short SelLength { get { return (short)Box.SelectionLength; } set { Box.SelectionLength = value; } }
+        // SelectedText: Mono's SelectionLength counts each line break in the selection twice over
+        public short SelLength { get { return (short)Box.SelectedText.Length; } set { Box.SelectionLength = value; } }
     }
 }
 
