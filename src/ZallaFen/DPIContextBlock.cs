@@ -33,6 +33,8 @@ namespace ZallaFen
                 case -3: { resetContext = DPIAwareness.DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE; break; }
                 case -4: { resetContext = DPIAwareness.DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2; break; }
                 case -5: { resetContext = DPIAwareness.DPI_AWARENESS_CONTEXT_UNAWARE_GDISCALED; break; }
+                // Windows mostly returns an opaque handle of the previous context: it is passed back as it is.
+                default: { resetContext = (DPIAwareness.DPI_AWARENESS_CONTEXT)resetContextValue; break; }
             }
         }
 

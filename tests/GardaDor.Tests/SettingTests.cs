@@ -107,6 +107,11 @@ namespace GardaDor.Tests
                 session.Access.VBE.ActiveVBProject.VBComponents["modTools"].CodeModule.InsertLines(3, "Public Sub ResetTotals()\r\nEnd Sub\r\n");
                 settings.VbeNativeServices_VBEModuleStatusChanged(null, new VBEModuleStatusEventArgs("modTools"));
                 Assert.True(AccessSession.WaitFor(() => settings.VBEEnvironment.IsLoaded && settings.VBEEnvironment.MappingTable.Select("ProcedureName = 'ResetTotals'").Length == 1));
+
+                // a removed module leaves the environment, which is loaded again
+                session.Access.VBE.ActiveVBProject.VBComponents.Remove(session.Access.VBE.ActiveVBProject.VBComponents["modTools"]);
+                settings.VbeNativeServices_VBEModuleStatusChanged(null, new VBEModuleStatusEventArgs("modTools"));
+                Assert.True(AccessSession.WaitFor(() => settings.VBEEnvironment.IsLoaded && settings.VBEEnvironment.MappingTable.Select("ModuleName = 'modTools'").Length == 0));
             }
         }
 

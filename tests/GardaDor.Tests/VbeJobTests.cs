@@ -38,6 +38,22 @@ namespace GardaDor.Tests
                 Assert.True(AccessSession.WaitFor(() => frmChat.Client.Conversation.Count == 3));
                 Assert.StartsWith("Erkläre mir den folgenden Code: ", frmChat.Client.Conversation[1].Value);
                 Assert.Contains("Public Function OrderTotal", frmChat.Client.Conversation[2].Value);
+                frmChat.Close();
+
+                // the whole procedure on the module's first line, and the last one, a property with lines above it
+                NetOffice.VBIDEApi.VBComponent component = session.Access.VBE.ActiveVBProject.VBComponents.Add(NetOffice.VBIDEApi.Enums.vbext_ComponentType.vbext_ct_StdModule);
+                component.Name = "modGreeting";
+                component.CodeModule.AddFromString("Public Sub Greet()\r\n    MsgBox \"Hallo\"\r\nEnd Sub ' Greet\r\n\r\n' Farewell\r\nPublic Property Get Bye() As String\r\n    Bye = \"Tschuess\"\r\nEnd Property ' Bye");
+                string[] procedures = { "Public Sub Greet()\r\n    MsgBox \"Hallo\"\r\nEnd Sub ' Greet", "Public Property Get Bye() As String\r\n    Bye = \"Tschuess\"\r\nEnd Property ' Bye" };
+                foreach (int iLine in new[] { 2, 7 })
+                {
+                    session.Select("modGreeting", iLine, 5, iLine, 5);
+                    session.Click("VBE_BarButton_Explain_Code");
+                    frmChat = AccessSession.OpenForm<frmOpenAI>();
+                    Assert.True(AccessSession.WaitFor(() => frmChat.Client.Conversation.Count == 3));
+                    Assert.EndsWith("```vba" + System.Environment.NewLine + procedures[iLine / 7] + "```", frmChat.Client.Conversation[1].Value);
+                    frmChat.Close();
+                }
             }
         }
 

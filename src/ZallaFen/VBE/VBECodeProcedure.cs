@@ -114,6 +114,7 @@ namespace ZallaFen.VBE
         private int _EndLine;
         private int _ProcBodyStartLine;
         private int _ProcNoOfLines;
+        private int _ProcStartLine;
 
         public int ProcBodyStartLine
         {
@@ -199,7 +200,7 @@ namespace ZallaFen.VBE
                         case MemberType.mt_Sub:
                             _ProcKind = vbext_ProcKind.vbext_pk_Proc;
                             break;
-                        case MemberType.mt_Undefined:
+                        case MemberType.mt_PropertyGetter:
                             _ProcKind = vbext_ProcKind.vbext_pk_Get;
                             break;
                         case MemberType.mt_PropertyLetter:
@@ -210,10 +211,12 @@ namespace ZallaFen.VBE
                             break;
                     }
 
-                    // A nonzero start line supplied by the caller is kept.
+                    // A nonzero start line supplied by the caller is kept; else reading starts at
+                    // the declaration, whose 0-based index is the body line - 1.
+                    _ProcStartLine = _CodeModule.ProcStartLine(_ProcName, _ProcKind);
                     if (_StartLine == 0)
                     {
-                        _StartLine = _CodeModule.ProcStartLine(_ProcName, _ProcKind);
+                        _StartLine = _CodeModule.ProcBodyLine(_ProcName, _ProcKind) - 1;
                     }
                     _ProcBodyStartLine = _CodeModule.ProcBodyLine(_ProcName, _ProcKind);
                     _ProcNoOfLines = _CodeModule.ProcCountLines(_ProcName, _ProcKind);
@@ -226,12 +229,14 @@ namespace ZallaFen.VBE
             }
             catch(Exception exc)
             {
+                // A procedure whose lines can't be read counts as not existing.
+                _exists = false;
             }
         }
 
         /// <summary>
-        /// Works like Init, but keeps the accessibility and member type given to the constructor,
-        /// and does not derive _ProcKind from them.
+        /// Works like Init, but keeps the accessibility and member type given to the constructor
+        /// and derives _ProcKind from them.
         /// </summary>
         private void InitFromNonDefault()
         {
@@ -242,10 +247,14 @@ namespace ZallaFen.VBE
                 ProcExists();
                 if (_exists)
                 {
-                    // A nonzero start line supplied by the caller is kept.
+                    _ProcKind = _memberType == MemberType.mt_PropertyGetter ? vbext_ProcKind.vbext_pk_Get : _memberType == MemberType.mt_PropertyLetter ? vbext_ProcKind.vbext_pk_Let
+                        : _memberType == MemberType.mt_PropertySetter ? vbext_ProcKind.vbext_pk_Set : vbext_ProcKind.vbext_pk_Proc;
+                    // A nonzero start line supplied by the caller is kept; else reading starts at
+                    // the declaration, whose 0-based index is the body line - 1.
+                    _ProcStartLine = _CodeModule.ProcStartLine(_ProcName, _ProcKind);
                     if (_StartLine == 0)
                     {
-                        _StartLine = _CodeModule.ProcStartLine(_ProcName, _ProcKind);
+                        _StartLine = _CodeModule.ProcBodyLine(_ProcName, _ProcKind) - 1;
                     }
                     _ProcBodyStartLine = _CodeModule.ProcBodyLine(_ProcName, _ProcKind);
                     _ProcNoOfLines = _CodeModule.ProcCountLines(_ProcName, _ProcKind);
@@ -262,6 +271,8 @@ namespace ZallaFen.VBE
             }
             catch (Exception exc)
             {
+                // A procedure whose lines can't be read counts as not existing.
+                _exists = false;
             }
         }
 
@@ -300,13 +311,15 @@ namespace ZallaFen.VBE
                     _moduleCode = _CodeModule.Lines(1, _CodeModule.CountOfLines);
 
                 _moduleCodeLines = ZallaFen.StringUtilities.SplitInLines(_moduleCode);
+                int iFound = _StartLine;
                 if (_StartLine == 0)
                 {
-                    // IndexOf starts searching at position 1, so a match at position 0 is not
-                    // found. A result of -1 leaves _exists false.
-                    _StartLine = _moduleCode.IndexOf(_ProcName, 1, StringComparison.InvariantCultureIgnoreCase);
+                    // IndexOf gives a character offset, so it only tells whether the name occurs;
+                    // the start line comes from the VBE. It starts searching at position 1, so a
+                    // match at position 0 is not found. A result of -1 leaves _exists false.
+                    iFound = _moduleCode.IndexOf(_ProcName, 1, StringComparison.InvariantCultureIgnoreCase);
                 }
-                if (_StartLine > 0)
+                if (iFound > 0)
                 {
                     _exists = true;
                 }
@@ -349,15 +362,16 @@ namespace ZallaFen.VBE
                             break;
                     }
 
-                    // The end line is derived from the procedure's start, its body start and its
-                    // line count. For example, start 10, 8 lines and body at 12 give 10 + 8 - 2 =
-                    // 16, so lines 10 to 15 are read.
-                    _EndLine = _StartLine + _ProcNoOfLines - (_ProcBodyStartLine - _StartLine);
-                    for (int lineIndx = _StartLine; lineIndx < _EndLine; lineIndx++)
+                    // The last line (0-based) is derived from the declaration's index, the line count
+                    // and the lines above the declaration (body line - start line). For example,
+                    // start 10, 8 lines and body at 12 (index 11) give 11 + 8 - 2 - 1 = 16, so
+                    // indices 11 to 16 (lines 12 to 17) are read. _EndLine ends as the last line read.
+                    _EndLine = _StartLine + _ProcNoOfLines - (_ProcBodyStartLine - _ProcStartLine) - 1;
+                    for (int lineIndx = _StartLine; lineIndx <= _EndLine; lineIndx++)
                     {
-                        if (lineIndx > _moduleCodeLines.Length)
+                        if (lineIndx >= _moduleCodeLines.Length)
                         {
-                            _EndLine = lineIndx;
+                            _EndLine = lineIndx - 1;
                             break;
                         }
                         procCode = procCode + _moduleCodeLines[lineIndx] + "\r\n";

@@ -165,8 +165,8 @@ namespace ZallaFen.VBE
         /// </summary>        
         public void UnsubscribeEvents()
         {
-            this.ReloadEnvironmentTask_Finished -= delegate { };
-            this.ReloadSingleModuleTask_Finished -= delegate { };
+            this.ReloadEnvironmentTask_Finished = null;
+            this.ReloadSingleModuleTask_Finished = null;
         }
 
         /// <summary>
@@ -325,10 +325,11 @@ namespace ZallaFen.VBE
             }
             finally
             {
-                if (thread != null)
+                // Only the load thread itself ends here; a load thread of another call runs on.
+                if (thread == System.Threading.Thread.CurrentThread)
                 {
-                    thread.Abort();
                     thread = null;
+                    System.Threading.Thread.CurrentThread.Abort();
                 }
             }
         }
@@ -402,10 +403,12 @@ namespace ZallaFen.VBE
         {
             if (!String.IsNullOrEmpty(_msReloadableModuleName))
             {
-                VBECodeModule clsModule = new VBECodeModule(_accessApplication, _msReloadableModuleName);
+                // A module that fails to load (e.g. one that was removed) is logged and left out.
+                VBECodeModule clsModule = GetModule(_msReloadableModuleName);
                 // Add would throw on an existing key, which is why the entry was removed
                 // beforehand.
-                _dicModules.Add(_msReloadableModuleName, clsModule);
+                if (clsModule != null)
+                    _dicModules.Add(_msReloadableModuleName, clsModule);
 
                 RebuildSingleModuleProcTable(_msReloadableModuleName);
 

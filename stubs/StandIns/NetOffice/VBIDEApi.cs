@@ -179,11 +179,10 @@ namespace NetOffice.VBIDEApi
             }
         }
 
-        /// <summary>The procedure of that name and kind; a name with a single kind is found with any kind</summary>
+        /// <summary>The procedure of that name and kind; as in the VBE, a property needs its own kind</summary>
         private ProcInfo FindProc(string procName, vbext_ProcKind procKind)
         {
-            List<ProcInfo> lstFound = Procedures().Where(p => p.Name.Equals(procName, StringComparison.OrdinalIgnoreCase)).ToList();
-            return lstFound.FirstOrDefault(p => p.Kind == procKind) ?? lstFound.FirstOrDefault() ?? throw new ArgumentException("Sub or Function not defined: " + procName);
+            return Procedures().FirstOrDefault(p => p.Name.Equals(procName, StringComparison.OrdinalIgnoreCase) && p.Kind == procKind) ?? throw new ArgumentException("Sub or Function not defined: " + procName);
         }
 
         private List<ProcInfo> Procedures()
