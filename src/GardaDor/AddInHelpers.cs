@@ -441,10 +441,8 @@ namespace GardaDor
                 lstResults.Add(new ParamString(@"TextType=Code|Text=" + matches[i].Value + "|Language=" + matches[i].Value.SplitInLines()[0].Replace(_CodeMarkup, "")));
                 if (i == matches.Count - 1)
                 {
-                    // IndexOf finds the first occurrence of this block's text, so when an
-                    // identical block occurs earlier in the string the trailing text starts after
-                    // that earlier copy rather than after the last match.
-                    startIndex = code.IndexOf(matches[i].Value) + matches[i].Value.Length;
+                    // The trailing text starts after the last match.
+                    startIndex = matches[i].Index + matches[i].Length;
                     if (startIndex < code.Length)
                     {
                         lstResults.Add(new ParamString(@"TextType=Text|Text=" + code.Substring(startIndex)));
@@ -901,8 +899,9 @@ namespace GardaDor
                                 Response = string.Join(Environment.NewLine, Response.SplitInLines());
                                 _settings.LogEvent("OpenAI Response: " + Response, true);
                                 var sNewValue = Response;
+                                // Only the selected range is replaced, not other places with the same text.
                                 if (selLength > 0)
-                                    sNewValue = Context.Replace((selText), Response);
+                                    sNewValue = Context.Remove(selStart, selLength).Insert(selStart, Context.Substring(selStart, selLength).Replace(selText, Response));
                                 NetOfficeHelpers.SetValueToControl(c, sNewValue, _settings);
                             }
                         }

@@ -473,14 +473,14 @@ namespace GardaDor
 		public void SendEmail(string subject, string body = "")
 		{
 			string receiver = "office@vendor.example";
-			string command = "mailto:" + receiver + "?subject=" + subject;
+			string command = "mailto:" + receiver + "?subject=" + Uri.EscapeDataString(subject);
 
 			if (!string.IsNullOrEmpty(body))
 			{
-				command += "&body=" + body;
+				command += "&body=" + Uri.EscapeDataString(body);
 			}
 
-			// The subject and body go into the mailto command as they are, and the default mail
+			// The subject and body go escaped into the mailto command, and the default mail
 			// client handles it.
 			Process.Start(command);
 		}
@@ -853,6 +853,7 @@ namespace GardaDor
 		public string GetOpenAICompletitionTask(string sMessage)
 		{
 			LogEvent("GetOpenAICompletitionTask: " + sMessage);
+			msResponse = null;
 			string sWaitMessage = "Bitte warten ...";
 			if (!string.IsNullOrEmpty(LanguageFile))
 			{
@@ -868,9 +869,16 @@ namespace GardaDor
 				Action<string> myMethod = GetCompletitionMethodComplex;
 				Task taskCompletition = Task.Factory.StartNew(() => myMethod(sMessage));
 				// Wait blocks the calling thread until the task finishes. msResponse is read only
-				// after that, so it belongs to this request.
-				taskCompletition.Wait();
-				ZallaFen.frmWaitForm.CloseForm();
+				// after that, so it belongs to this request. The wait form closes also when the
+				// task failed; the error then goes on to the caller.
+				try
+				{
+					taskCompletition.Wait();
+				}
+				finally
+				{
+					ZallaFen.frmWaitForm.CloseForm();
+				}
 
 			}
 			else
@@ -886,8 +894,8 @@ namespace GardaDor
 				}
 			}
 
-			// msResponse is an instance field and is not reset at the start of a call. If the
-			// client is null, the answer of an earlier call is returned again.
+			// msResponse is reset at the start of each call, so without a client or an answer
+			// this returns "".
 			if (msResponse != null)
 			{
 				return msResponse.ToString().Trim();
@@ -1337,8 +1345,9 @@ namespace GardaDor
                 {
                     this.SetupGuiInternal();
                     this.RefillHotKeyList();
-                    // Each call to SetupGui adds one more subscription, so calling it again, as
-                    // CheckVBEGui does, makes one key press run the handler more than once.
+                    // Removed first, so calling SetupGui again, as CheckVBEGui does, keeps one
+                    // subscription and one key press runs the handler once.
+                    HotKeyManager.HotKeyPressed -= this.HotKeyManager_OnHotKeyPressed;
                     HotKeyManager.HotKeyPressed += this.HotKeyManager_OnHotKeyPressed;
                 }
             }

@@ -36,6 +36,18 @@ namespace GardaDor.Tests
                 txtNote.Select(8, 9);
                 ribbon.Click("summarize_text");
                 Assert.Equal("Das ist " + OpenAIHelpers.Prompts["summarize_text"] + "ein Tesst (1)", txtNote.Text);
+
+                // the same text before the selection stays
+                txtNote.Text = "ein Tesst ist ein Tesst";
+                txtNote.Select(14, 9);
+                ribbon.Click("summarize_text");
+                Assert.Equal("ein Tesst ist " + OpenAIHelpers.Prompts["summarize_text"] + "ein Tesst (1)", txtNote.Text);
+
+                // a failing request shows its error and closes the wait window
+                txtNote.Text = "Frage ||**||";
+                txtNote.Select(0, 0);
+                Assert.Single(AccessSession.Answer(() => ribbon.Click("correct_text")));
+                Assert.True(AccessSession.WaitFor(() => AccessSession.OpenForm<ZallaFen.frmWaitForm>() == null));
             }
         }
 
