@@ -136,7 +136,7 @@ namespace ZallaFen.VBE
                             // including ma_Unknown, map to false.
                             _dtModules.Rows.Add(new object[] { item.Value.ModuleName,
                                 lstProcedures[i].ProcName, 
-                                        (lstProcedures[i].Accessibility != ZallaFen.MemberAccessibility.ma_Public?0:1)!=0});
+                                        lstProcedures[i].Accessibility == ZallaFen.MemberAccessibility.ma_Public});
                         }
                     }
                 }
@@ -201,7 +201,7 @@ namespace ZallaFen.VBE
                                 {
                                     _dtModules.Rows.Add(new object[] { item.ModuleName,
                                         lstProcedures[i].ProcName, 
-                                        (lstProcedures[i].Accessibility != ZallaFen.MemberAccessibility.ma_Public?0:1)!=0});
+                                        lstProcedures[i].Accessibility == ZallaFen.MemberAccessibility.ma_Public});
                                 }
                             }
                         }
