@@ -7,6 +7,7 @@ using SDBase;
 using NetOffice.OfficeApi;
 using SDControls;
 using NetOffice.AccessApi;
+using NetOffice.AccessApi.Enums;
 using ZallaFen.VBE;
 using GardaDor.Forms;
 using SDOpenAI;
@@ -843,9 +844,8 @@ namespace GardaDor
 
                 if (c != null)
                 {
-                    // Only text boxes, control type 109, are handled; other controls are ignored
-                    // silently.
-                    if (NetOfficeHelpers.GetControlType(c, _settings) == 109L)
+                    // Only text boxes are handled; other controls are ignored silently.
+                    if (NetOfficeHelpers.GetControlType(c, _settings) == (long)AcControlType.acTextBox)
                     {
                         NetOffice.AccessApi.TextBox tbx = new NetOffice.AccessApi.TextBox(c, c.UnderlyingObject);
                         var Context = tbx.Text;

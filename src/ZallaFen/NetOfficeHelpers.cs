@@ -42,11 +42,11 @@ namespace ZallaFen
         }
 
         /// <summary>
-        /// The control wrapped as its own type (a text box for 109), null when there is none
+        /// The control wrapped as its own type (a TextBox for a text box), null when there is none
         /// </summary>
         public static object GetCorrectedControlFromControl(NetOffice.AccessApi.Control control, Setting settings)
         {
-            return GetControlType(control, settings) == 109L ? new NetOffice.AccessApi.TextBox(control, control.UnderlyingObject) : null;
+            return GetControlType(control, settings) == (long)NetOffice.AccessApi.Enums.AcControlType.acTextBox ? new NetOffice.AccessApi.TextBox(control, control.UnderlyingObject) : null;
         }
 
         public static void SetValueToControl(NetOffice.AccessApi.Control control, string sValue, Setting settings)
