@@ -64,7 +64,7 @@ namespace GardaDor
 		private OpenAIApiClient mclsOpenAI = null;
 		private OpenAIResponse msResponse = null;
 
-		private Access.Application _clsAccessAppplication = null;
+		private Access.Application _clsAccessApplication = null;
 		private AddIn _AddInInst = null;
 		private IRibbonUI _ribbonUI;
 		private VbeNativeServices _vbServices = null;
@@ -206,8 +206,8 @@ namespace GardaDor
 
 		public Access.Application AccessApplication
 		{
-			get { return _clsAccessAppplication; }
-			set { _clsAccessAppplication = value; }
+			get { return _clsAccessApplication; }
+			set { _clsAccessApplication = value; }
 		}
 
 		public AddIn AddInInst
@@ -1294,7 +1294,7 @@ namespace GardaDor
 
                 // The hooks are started only when Access asks the user about automation security.
                 // Under any other security setting, no hooks run.
-                if (_clsAccessAppplication != null && _clsAccessAppplication.AutomationSecurity != MsoAutomationSecurity.msoAutomationSecurityByUI)
+                if (_clsAccessApplication != null && _clsAccessApplication.AutomationSecurity != MsoAutomationSecurity.msoAutomationSecurityByUI)
                 {
                     return;
                 }

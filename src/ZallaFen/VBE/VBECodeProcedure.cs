@@ -21,11 +21,11 @@ namespace ZallaFen.VBE
         /// Constructor
         /// </summary>
         /// <param name="ProcName">Procname</param>
-        /// <param name="ModuleName">Modulename</param>
-        public VBECodeProcedure(string ProcName, CodeModule ModuleName, string ModuleCode, MemberAccessibility memberAccessibility, MemberType memberType, string signatureLine, int startLine)
+        /// <param name="codeModule">Code module of the procedure</param>
+        public VBECodeProcedure(string ProcName, CodeModule codeModule, string ModuleCode, MemberAccessibility memberAccessibility, MemberType memberType, string signatureLine, int startLine)
         {
             _ProcName = ProcName;
-            _CodeModule = ModuleName;
+            _CodeModule = codeModule;
             _accessibility = memberAccessibility;
             _memberType = memberType;
             _moduleCode = ModuleCode;
