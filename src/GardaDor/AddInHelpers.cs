@@ -66,7 +66,6 @@ namespace GardaDor
                                 frmChatWindow.OpenAI_APIKey = settings.OpenAIApiKey;
                                 frmChatWindow.OpenAI_ApiOrganisation = settings.OpenAIOrganisation;
                                 frmChatWindow.StreamResults = false;
-                                // The comment states why this limit is raised for VBA answers.
                                 frmChatWindow.Client.MaxTokens = 2500; // set due to the fact, that VBA coding requieres more Tokens
                                 // The base prompt is inserted as an answer entry before any user
                                 // prompt, so it opens the conversation.

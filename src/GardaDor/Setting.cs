@@ -91,11 +91,9 @@ namespace GardaDor
 
 		public static string AddInDisplayName(string _addinName)
 		{
-			var _version2 = "";
-			Version _vX = AddInVersion;
-			_version2 = _vX.Major.ToString() + "." + _vX.Minor.ToString() + "." + _vX.Build.ToString();
+			Version _version = AddInVersion;
 
-			return _addinName + " " + _version2;
+			return _addinName + " " + _version.Major.ToString() + "." + _version.Minor.ToString() + "." + _version.Build.ToString();
 		}
 
 		public static System.Version AddInVersion
@@ -1125,7 +1123,7 @@ namespace GardaDor
 		{
 			try
 			{
-				LogEvent("OpenAIBackgroundTask_Finished, ThreadId: " + e.ThreadId.ToString(), false);
+				LogEvent("OpenAIBackgroundTask_Finished, ThreadId: " + e.ThreadId, false);
 
 				OpenAIBackgroundTask curTask = null;
 				for(int i = lstOpenAIBackgroundTask.Count -1; i >= 0; i--)
@@ -2019,7 +2017,7 @@ namespace GardaDor
             // used as the add-in folder.
             Uri uri = new Uri(a.CodeBase);
 
-            sPath = Path.GetDirectoryName(uri.LocalPath.ToString());
+            sPath = Path.GetDirectoryName(uri.LocalPath);
 
             return sPath;
 
